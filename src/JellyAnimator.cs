@@ -182,7 +182,9 @@ namespace JellyInteractMod
                     if (pass == 1 && !geometry) continue;
                     Bounds lb;
                     Matrix4x4 toRoot;
-                    try { lb = r.localBounds; toRoot = rootToWorld * r.transform.localToWorldMatrix; }
+                    // A skinned renderer's bounds are in the space of its root bone.
+                    var smr = r as SkinnedMeshRenderer;
+                    try { lb = r.localBounds; toRoot = rootToWorld * (smr != null && smr.rootBone != null ? smr.rootBone : r.transform).localToWorldMatrix; }
                     catch { continue; }
                     // A zero-size bound would pin min and max to a single point, so it is ignored.
                     if (lb.size == Vector3.zero) continue;
@@ -436,6 +438,8 @@ namespace JellyInteractMod
             Matrix4x4 sc = Matrix4x4.Scale(new Vector3(1f, k, 1f));
             Matrix4x4 scA = Matrix4x4.Translate(pivot) * sc * Matrix4x4.Translate(-pivot);
             Matrix4x4 fixFoot = Matrix4x4.Translate(new Vector3(0f, f * (1f - k), 0f));
+            // In local space the matrix is built in the root's frame; ApplyMatrix works in world space.
+            if (!ws) return _root.localToWorldMatrix * fixFoot * scA * rotA * _root.worldToLocalMatrix;
             return fixFoot * scA * rotA;
         }
 

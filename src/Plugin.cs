@@ -374,8 +374,8 @@ namespace JellyInteractMod
 
                 if (existing != null)
                 {
-                    // it was animated before a parent got its own animator -> bow out
-                    if (outer != null) { Destroy(existing); dropped++; }
+                    // it was animated before a parent got its own animator -> bow out (BackpackOnBackVisuals keeps its own)
+                    if (outer != null && !(mb is BackpackOnBackVisuals)) { Destroy(existing); dropped++; }
                     continue;
                 }
 
