@@ -16,6 +16,8 @@ public class Campfire : MonoBehaviour, IInteractible { }
 /// <summary>Locks and hides the cursor every frame, as a first-person game does.</summary>
 public class GameCursor : MonoBehaviour
 {
+    private void Awake() { LateUpdate(); }
+
     private void LateUpdate()
     {
         Cursor.lockState = CursorLockMode.Locked;
