@@ -29,6 +29,8 @@ namespace UnityEngine
         {
             if (!_playing) return;
             _time += Time.deltaTime;
+            // The play position wraps while looping.
+            if (loop && clip != null && clip.length > 0f) _time %= clip.length;
             // Without loop the track ends after the clip's length.
             if (!loop && clip != null && _time >= clip.length) _playing = false;
         }
