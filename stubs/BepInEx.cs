@@ -103,25 +103,21 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                object v = value;
-                if (Description.AcceptableValues != null) v = Description.AcceptableValues.Clamp(v, Default);
+                T v = Clamp(value);
                 if (Equals(v, _value)) return;
-                _value = (T)v;
+                _value = v;
                 _file.Save();
             }
         }
-        internal void Load(T v)
-        {
-            object c = Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(v, Default) : v;
-            _value = (T)c;
-        }
+        internal void Load(T v) { _value = Clamp(v); }
+        private T Clamp(T v) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(v, Default) : v;
     }
 
     public class ConfigFile
     {
         private readonly string _path;
-        // Values read from the file, by "section\nkey".
-        private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
+        // Values read from the file.
+        private readonly Dictionary<(string section, string key), string> _read = new Dictionary<(string section, string key), string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
         public ConfigFile(string path)
@@ -136,7 +132,7 @@ namespace BepInEx.Configuration
                 else if (line.Length > 0 && !line.StartsWith("#") && line.IndexOf('=') > 0)
                 {
                     int eq = line.IndexOf('=');
-                    _read[section + "\n" + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                    _read[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
                 }
             }
         }
@@ -152,10 +148,11 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this) { Section = section, Key = key, Description = configDescription ?? new ConfigDescription(""), Default = defaultValue };
             T value = defaultValue;
             string raw;
-            if (_read.TryGetValue(section + "\n" + key, out raw))
+            // An unreadable value keeps the default.
+            if (_read.TryGetValue((section, key), out raw))
             {
                 try { value = Read<T>(raw); }
-                catch (Exception) { value = defaultValue; }
+                catch (Exception) { }
             }
             entry.Load(value);
             _entries.Add(entry);
@@ -175,7 +172,7 @@ namespace BepInEx.Configuration
         internal void Save()
         {
             var sb = new StringBuilder();
-            var sections = _entries.Select(e => e.Section).Concat(_read.Keys.Select(k => k.Split('\n')[0])).Distinct().OrderBy(s => s, StringComparer.Ordinal);
+            var sections = _entries.Select(e => e.Section).Concat(_read.Keys.Select(k => k.section)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
             foreach (var section in sections)
             {
                 sb.Append('[').Append(section).Append("]\n");
@@ -188,11 +185,8 @@ namespace BepInEx.Configuration
                     sb.Append(e.Key).Append(" = ").Append(Write(e.Boxed)).Append('\n');
                 }
                 // Values in the file that no entry has bound yet are kept.
-                foreach (var kv in _read.Where(kv => kv.Key.Split('\n')[0] == section))
-                {
-                    string key = kv.Key.Split('\n')[1];
-                    if (!_entries.Any(e => e.Section == section && e.Key == key)) sb.Append('\n').Append(key).Append(" = ").Append(kv.Value).Append('\n');
-                }
+                foreach (var kv in _read.Where(kv => kv.Key.section == section && !_entries.Any(e => e.Section == section && e.Key == kv.Key.key)))
+                    sb.Append('\n').Append(kv.Key.key).Append(" = ").Append(kv.Value).Append('\n');
                 sb.Append('\n');
             }
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
