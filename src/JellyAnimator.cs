@@ -379,7 +379,7 @@ namespace JellyInteractMod
             for (int i = 0; i < _nodes.Count; i++)
             {
                 var n = _nodes[i];
-                if (n.Node == null || n.Source != null) continue;
+                if (n.Node == null || (object)n.Source != null) continue;
                 var s = n.BaseLocal.lossyScale;
                 // Compares the base scale with the scale captured at build. A ratio outside
                 // 0.77–1.3 on Y or X is logged once per animator, checked about once a second.
@@ -449,7 +449,8 @@ namespace JellyInteractMod
             {
                 var item = _nodes[i];
                 if (item.Node == null) continue;
-                if (item.Source != null)
+                // A proxy stays on this path when its source object is destroyed, so it is hidden.
+                if ((object)item.Source != null)
                 {
                     // Proxy follows its source transform and visibility.
                     if (item.ProxyRenderer != null)
@@ -461,7 +462,7 @@ namespace JellyInteractMod
                     }
                     // The hidden source still follows the physics object, so the proxy tracks that
                     // world pose with the jelly matrix on top.
-                    SetWorld(item.Node, t * item.Source.transform.localToWorldMatrix);
+                    if (item.Source != null) SetWorld(item.Node, t * item.Source.transform.localToWorldMatrix);
                     continue;
                 }
                 var cur = LocalOf(item.Node);
