@@ -128,12 +128,9 @@ namespace BepInEx.Configuration
             foreach (var raw in File.ReadAllLines(path, Encoding.UTF8))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                else if (line.Length > 0 && !line.StartsWith("#") && line.IndexOf('=') > 0)
-                {
-                    int eq = line.IndexOf('=');
-                    _read[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
-                }
+                else if (!line.StartsWith("#") && eq > 0) _read[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
 

@@ -313,7 +313,7 @@ namespace UnityEngine
 
         private static void SendAll(string message)
         {
-            foreach (var b in objects.ToArray().SelectMany(g => g.components.OfType<Behaviour>()).ToArray())
+            foreach (var b in objects.SelectMany(g => g.components.OfType<Behaviour>()).ToArray())
                 if (Object.Alive(b) && b.isActiveAndEnabled) Send(b, message);
         }
 

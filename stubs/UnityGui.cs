@@ -92,8 +92,9 @@ namespace UnityEngine
         {
             int n = screen.Count + 1;
             screen.Add(n + " " + kind + " " + text);
-            value = action != null && action.Item1 == n ? action.Item2 : null;
-            return action != null && action.Item1 == n;
+            bool hit = action != null && action.Item1 == n;
+            value = hit ? action.Item2 : null;
+            return hit;
         }
 
         public static Rect Window(int id, Rect rect, GUI.WindowFunction func, string title, GUIStyle style, params GUILayoutOption[] options)
