@@ -93,7 +93,7 @@ namespace JellyInteractMod
             int collected = 0;
             int skip = 0;
             bool ownsRoot = true;
-            var skipped = new System.Text.StringBuilder();
+            var visited = new System.Text.StringBuilder();
             foreach (var t in ancestors)
             {
                 if (t == null) continue;
@@ -106,10 +106,10 @@ namespace JellyInteractMod
                 if (busy != null && busy != this)
                 {
                     skip++;
-                    if (Plugin.Diagnose.Value) skipped.Append("[busy ").Append(t.name).Append("] ");
+                    if (Plugin.Diagnose.Value) visited.Append("[busy ").Append(t.name).Append("] ");
                     continue;
                 }
-                if (Plugin.Diagnose.Value) skipped.Append(t.name).Append(" ");
+                if (Plugin.Diagnose.Value) visited.Append(t.name).Append(" ");
                 // A non-root subtree with no collider can be moved directly. Anything else holding
                 // a collider or the root goes through mesh proxies, so physics shapes keep their
                 // authored pose.
@@ -135,7 +135,7 @@ namespace JellyInteractMod
             Report = string.Format("type={0} renderers={1} nodes={2} proxy={3} skip={4} safe={5} pivotW={6} h={7:F2}{8}",
                 source != null ? source.GetType().Name : "?", rs.Length, _nodes.Count, collected, skip,
                 ownsRoot, _root.TransformPoint(_localCenter).ToString("F2"), height,
-                Plugin.Diagnose.Value ? " || " + skipped.ToString() : "");
+                Plugin.Diagnose.Value ? " || " + visited.ToString() : "");
             return _ready;
         }
 
@@ -166,9 +166,8 @@ namespace JellyInteractMod
         private bool TryComputeLocalBounds(Renderer[] renderers, out Vector3 bmin, out Vector3 bmax)
         {
             bmin = Vector3.zero; bmax = Vector3.zero;
-            // This is the root's world-to-local matrix, so toRoot maps renderer-local points into
-            // root-local space.
-            Matrix4x4 rootToWorld = _root.worldToLocalMatrix;
+            // toRoot maps renderer-local points into root-local space.
+            Matrix4x4 worldToRoot = _root.worldToLocalMatrix;
             // Pass 0 uses non-decorative meshes, pass 1 any mesh, pass 2 any renderer. The first
             // pass that finds a non-empty bound wins; if none does, Build fails.
             for (int pass = 0; pass < 3; pass++)
@@ -184,7 +183,7 @@ namespace JellyInteractMod
                     Matrix4x4 toRoot;
                     // A skinned renderer's bounds are in the space of its root bone.
                     var smr = r as SkinnedMeshRenderer;
-                    try { lb = r.localBounds; toRoot = rootToWorld * (smr != null && smr.rootBone != null ? smr.rootBone : r.transform).localToWorldMatrix; }
+                    try { lb = r.localBounds; toRoot = worldToRoot * (smr != null && smr.rootBone != null ? smr.rootBone : r.transform).localToWorldMatrix; }
                     catch { continue; }
                     // A zero-size bound would pin min and max to a single point, so it is ignored.
                     if (lb.size == Vector3.zero) continue;
@@ -256,8 +255,8 @@ namespace JellyInteractMod
         private bool TryBuildProxySubtree(Transform t, out int made)
         {
             made = 0;
-            var createdL = new List<GameObject>();
-            var srcL = new List<Renderer>();
+            var createdProxies = new List<GameObject>();
+            var sources = new List<Renderer>();
             MeshRenderer[] mrs;
             try { mrs = t.GetComponentsInChildren<MeshRenderer>(true); }
             catch { return false; }
@@ -271,31 +270,31 @@ namespace JellyInteractMod
                 // all-or-nothing, and proxies made so far are destroyed.
                 if (mf == null || mf.sharedMesh == null)
                 {
-                    Rollback(createdL);
+                    Rollback(createdProxies);
                     return false;
                 }
                 var proxy = MakeProxy(mr, mf);
                 if (proxy == null)
                 {
-                    Rollback(createdL);
+                    Rollback(createdProxies);
                     return false;
                 }
-                createdL.Add(proxy);
-                srcL.Add(mr);
+                createdProxies.Add(proxy);
+                sources.Add(mr);
             }
-            if (createdL.Count == 0) { Rollback(createdL); return false; }
+            if (createdProxies.Count == 0) { Rollback(createdProxies); return false; }
 
-            // Originals are hidden only after every proxy exists. srcL and createdL share indices,
-            // which pairs each proxy with its source.
-            for (int i = 0; i < srcL.Count; i++)
+            // Originals are hidden only after every proxy exists. sources and createdProxies share
+            // indices, which pairs each proxy with its source.
+            for (int i = 0; i < sources.Count; i++)
             {
-                srcL[i].enabled = false;
-                _hidden.Add(srcL[i]);
+                sources[i].enabled = false;
+                _hidden.Add(sources[i]);
             }
-            for (int i = 0; i < createdL.Count; i++)
+            for (int i = 0; i < createdProxies.Count; i++)
             {
-                _proxies.Add(createdL[i]);
-                AddProxyNode(createdL[i], srcL[i]);
+                _proxies.Add(createdProxies[i]);
+                AddProxyNode(createdProxies[i], sources[i]);
                 made++;
             }
             return true;
@@ -474,8 +473,8 @@ namespace JellyInteractMod
                 var parent = item.Parent;
                 // This is the node's base pose in world space; the jelly matrix is applied there
                 // and converted back to parent-local.
-                var parentToWorld = parent != null ? parent.localToWorldMatrix * item.BaseLocal : item.BaseLocal;
-                var worldTarget = t * parentToWorld;
+                var baseWorld = parent != null ? parent.localToWorldMatrix * item.BaseLocal : item.BaseLocal;
+                var worldTarget = t * baseWorld;
                 var newLocal = parent != null ? parent.worldToLocalMatrix * worldTarget : worldTarget;
                 Vector3 pos; Quaternion rot; Vector3 scl;
                 SetLocal(item.Node, newLocal, out pos, out rot, out scl);
