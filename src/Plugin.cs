@@ -814,8 +814,8 @@ namespace JellyInteractMod
             if (Mathf.Abs(wMul - StretchMultiplier.Value) > 0.0001f) StretchMultiplier.Value = wMul;
 
             // The slider covers 0.25–4, which is narrower than the config range of 0.05–10.
-            float wCyc = SliderRow(L("每周期圈数", "Turns per cycle"), RotationTurnsPerCycle.Value, 0.25f, 4f, "{0:F2}");
-            if (Mathf.Abs(wCyc - RotationTurnsPerCycle.Value) > 0.0001f) RotationTurnsPerCycle.Value = wCyc;
+            float wTurns = SliderRow(L("每周期圈数", "Turns per cycle"), RotationTurnsPerCycle.Value, 0.25f, 4f, "{0:F2}");
+            if (Mathf.Abs(wTurns - RotationTurnsPerCycle.Value) > 0.0001f) RotationTurnsPerCycle.Value = wTurns;
 
             GUILayout.Space(6f);
             GUILayout.BeginHorizontal();
@@ -952,26 +952,26 @@ namespace JellyInteractMod
             if (_texBg == null || _texBtn == null) _stylesReady = false;
             if (_stylesReady) return;
             _stylesReady = true;
-            Color t1 = H2C("1B5E20"), t2 = H2C("4E6B52");
+            Color mainColor = HexToColor("1B5E20"), hintColor = HexToColor("4E6B52");
 
-            _texBg = MakeTex(_texBg, H2C("DFFFE4"));
+            _texBg = MakeTex(_texBg, HexToColor("DFFFE4"));
             _texBtn = MakeTex(_texBtn, Color.white);
-            _texBtnHover = MakeTex(_texBtnHover, H2C("E8FFE8"));
+            _texBtnHover = MakeTex(_texBtnHover, HexToColor("E8FFE8"));
 
-            _bgStyle = new GUIStyle(GUI.skin.box) { normal = { background = _texBg, textColor = t1 }, fontSize = 14, padding = new RectOffset(12, 12, 10, 10) };
+            _bgStyle = new GUIStyle(GUI.skin.box) { normal = { background = _texBg, textColor = mainColor }, fontSize = 14, padding = new RectOffset(12, 12, 10, 10) };
             _btnStyle = new GUIStyle(GUI.skin.button)
             {
                 normal = { background = _texBtn, textColor = Color.black },
-                hover = { background = _texBtnHover, textColor = t1 },
+                hover = { background = _texBtnHover, textColor = mainColor },
                 active = { background = _texBtnHover, textColor = Color.black },
                 focused = { background = _texBtn, textColor = Color.black },
                 fontSize = 13,
                 fixedHeight = 26f
             };
             _fieldStyle = new GUIStyle(GUI.skin.textField) { fontSize = 12, alignment = TextAnchor.MiddleCenter };
-            _lblStyle = new GUIStyle(GUI.skin.label) { normal = { textColor = t1 }, fontSize = 12, alignment = TextAnchor.MiddleLeft };
-            _titleStyle = new GUIStyle(GUI.skin.label) { normal = { textColor = t1 }, fontSize = 17, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
-            _hintStyle = new GUIStyle(GUI.skin.label) { normal = { textColor = t2 }, fontSize = 11, wordWrap = true };
+            _lblStyle = new GUIStyle(GUI.skin.label) { normal = { textColor = mainColor }, fontSize = 12, alignment = TextAnchor.MiddleLeft };
+            _titleStyle = new GUIStyle(GUI.skin.label) { normal = { textColor = mainColor }, fontSize = 17, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+            _hintStyle = new GUIStyle(GUI.skin.label) { normal = { textColor = hintColor }, fontSize = 11, wordWrap = true };
         }
 
         private static Texture2D MakeTex(Texture2D old, Color c)
@@ -986,7 +986,7 @@ namespace JellyInteractMod
             return tex;
         }
 
-        private static Color H2C(string h)
+        private static Color HexToColor(string h)
         {
             // Accepts "RRGGBB" with or without a leading '#'. Alpha is always 1, and shorter
             // strings throw.
