@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace JellyInteractMod
 {
@@ -487,8 +485,7 @@ namespace JellyInteractMod
         private static void SetWorld(Transform t, Matrix4x4 world)
         {
             var m = t.parent != null ? t.parent.worldToLocalMatrix * world : world;
-            Vector3 pos; Quaternion rot; Vector3 scl;
-            SetLocal(t, m, out pos, out rot, out scl);
+            SetLocal(t, m, out _, out _, out _);
         }
 
         private static void SetLocal(Transform t, Matrix4x4 m, out Vector3 pos, out Quaternion rot, out Vector3 scale)
